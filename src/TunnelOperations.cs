@@ -116,7 +116,7 @@ internal sealed class TunnelOperations(string enginePath, Uri probeAddress) : ID
             .SelectMany(rule => rule.Definition is { } preset
                 ? preset.Executables.Length > 0 ? preset.Executables : [preset.PackagePathPattern!]
                 : new[] { rule.Path })
-            .Concat(preferences.RoutingFolders.Where(folder => folder.Enabled).Select(folder => folder.Path.TrimEnd('\\', '/') + "/"))
+            .Concat(preferences.RoutingFolders.Where(folder => folder.Enabled).Select(folder => folder.Path.TrimEnd('\\', '/') + "\\"))
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var rules = new JsonArray(new JsonObject { ["inboundTag"] = Strings("probe-in"), ["outboundTag"] = "proxy" });
         if (domains.Count > 0) rules.Add(new JsonObject { ["domain"] = Strings([.. domains]), ["outboundTag"] = chosen });
