@@ -28,7 +28,7 @@ internal sealed class TunnelOperations(string enginePath, Uri probeAddress) : ID
     internal static string ConfigPath => Path.Combine(Preferences.DirectoryPath, "xray.json");
     public bool Connected => engine is not null;
 
-    internal static VpnNode ChooseNode(IReadOnlyList<VpnNode> nodes, Preferences preferences) =>
+    private static VpnNode ChooseNode(IReadOnlyList<VpnNode> nodes, Preferences preferences) =>
         (preferences.AutomaticServer ? nodes.FirstOrDefault() : nodes.FirstOrDefault(node => node.Title == preferences.PreferredServerName))
         ?? throw new NodeUnavailableException(preferences.AutomaticServer
             ? "Нет доступных серверов. Войди или добавь ссылку подписки."

@@ -57,7 +57,7 @@ static async Task Serve(TcpClient client)
     }
     catch (SocketException)
     {
-        await downstream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n"));
+        // An unreachable destination closes the client's connection without an answer.
         return;
     }
     var upstreamStream = upstream.GetStream();
