@@ -35,7 +35,7 @@ public partial class MainWindow : Window
             if (preferences.SoundFeedback) ClickTone.Play();
         }), handledEventsToo: true);
         SoundBox.IsChecked = preferences.SoundFeedback;
-        StageHost.Child = new LaunchStage(false, false, 0, 0);
+        StageHost.Child = Still();
         SetNodes([]);
         ShowRules();
     }
@@ -97,7 +97,8 @@ public partial class MainWindow : Window
     }
 
     private static bool Expected(Exception error) => error is InvalidOperationException or InvalidDataException
-        or HttpRequestException or OperationCanceledException or JsonException or CryptographicException or FormatException or Win32Exception;
+        or HttpRequestException or OperationCanceledException or JsonException or CryptographicException or FormatException or Win32Exception
+        or IOException or UnauthorizedAccessException;
 
     private void ShowError(Exception error) => StatusText.Text = error is OperationCanceledException
         ? "Сервер не ответил вовремя. Попробуй ещё раз."
@@ -123,7 +124,7 @@ public partial class MainWindow : Window
             ((App)Application.Current).PendingSetup = await Updates.Stage(release, null, lifetime.Token);
             Exit();
         }
-        catch (Exception error) when (Expected(error) || error is IOException or UnauthorizedAccessException)
+        catch (Exception error) when (Expected(error))
         {
             ShowError(error);
         }
@@ -386,9 +387,9 @@ public partial class MainWindow : Window
             StageHost.Child = new LaunchStage(motion, true, started, Stopwatch.GetTimestamp());
             StatusText.Text = $"Подключено: {node.Title}";
         }
-        catch (Exception error) when (Expected(error) || error is IOException or UnauthorizedAccessException)
+        catch (Exception error) when (Expected(error))
         {
-            StageHost.Child = new LaunchStage(false, false, 0, 0);
+            StageHost.Child = Still();
             ShowError(error);
         }
         finally
@@ -399,11 +400,13 @@ public partial class MainWindow : Window
         }
     }
 
+    private static LaunchStage Still() => new(false, false, 0, 0);
+
     private void Disconnect()
     {
         if (!tunnel.Connected) return;
         tunnel.Disconnect();
-        StageHost.Child = new LaunchStage(false, false, 0, 0);
+        StageHost.Child = Still();
         StatusText.Text = "Отключено";
         ConnectButton.Content = "Подключить";
     }
