@@ -47,11 +47,8 @@ public partial class MainWindow : Window
         if (shown) return;
         shown = true;
         tray = new TrayIcon(RestoreFromTray, Exit);
-        Backdrop.PlaybackFailed += () =>
-        {
-            Backdrop.Stop();
-            Backdrop.Visibility = Visibility.Collapsed;
-        };
+        // LoopingBackground has already stopped itself when it reports a failure.
+        Backdrop.PlaybackFailed += () => Backdrop.Visibility = Visibility.Collapsed;
         Backdrop.Open(new Uri(Path.Combine(AppContext.BaseDirectory, "Assets", "background.mp4")));
         if (preferences.ProtectedSubscription is { } stored)
         {
@@ -373,6 +370,8 @@ public partial class MainWindow : Window
         if (connecting) return;
         if (!preferences.UsesTunnel)
         {
+            // A reconnect after the rules changed must not leave the old rules running.
+            Disconnect();
             StatusText.Text = "Для VPN ничего не выбрано: включи хотя бы одно правило.";
             return;
         }
