@@ -62,11 +62,11 @@ internal sealed record VpnNode(string Title, Uri Endpoint, IReadOnlyDictionary<s
 
     internal static IEnumerable<VpnNode> ParseLines(string source)
     {
-        foreach (var id in source.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var line in source.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             // Entries need a port in range, a non-empty GUID user and a non-loopback host; invalid
             // lines are skipped silently.
-            if (!Uri.TryCreate(id, UriKind.Absolute, out var endpoint) || endpoint.Scheme != "vless"
+            if (!Uri.TryCreate(line, UriKind.Absolute, out var endpoint) || endpoint.Scheme != "vless"
                 || endpoint.Port is < 1 or > 65535 || !Guid.TryParse(endpoint.UserInfo, out var user)
                 || user == Guid.Empty || endpoint.IsLoopback)
                 continue;
