@@ -75,7 +75,7 @@ internal sealed class AccountClient : IDisposable
         // order.
         return nodes.Select(node => (node, title: VpnNode.PublishedTitle(node.Title))).Where(item => item.title is not null)
             .DistinctBy(item => item.title)
-            .OrderBy(item => item.title == "Wi-Fi Первый" ? 0 : item.title == "Wi-Fi Второй" ? 1 : 2)
+            .OrderBy(item => item.title == VpnNode.WifiFirst ? 0 : item.title == VpnNode.WifiSecond ? 1 : 2)
             .Select(item => item.node with { Title = item.title! }).ToList();
     }
 
