@@ -108,18 +108,17 @@ internal sealed class LaunchStage : FrameworkElement
         // When online, the flight pose is frozen at the moment of touchdown, so the landing eases
         // from where the rocket was rather than from a moving point.
         var flight = Flight(!moving ? 0 : online && touchdown >= started ? Stopwatch.GetElapsedTime(started, touchdown).TotalSeconds : ElapsedFlight);
-        var tx = flight.X;
-        var y = online ? LandingProgress : 0;
-        // Smoothstep easing: y = 0.5 gives 0.5, y = 0.25 gives about 0.16, with zero speed at both
-        // ends.
-        var progress = y * y * (3 - 2 * y);
+        var landing = online ? LandingProgress : 0;
+        // Smoothstep easing: landing = 0.5 gives 0.5, landing = 0.25 gives about 0.16, with zero
+        // speed at both ends.
+        var progress = landing * landing * (3 - 2 * landing);
         // Shrinks the rocket only when the control is under 160 by 125; it never grows past its
         // path size.
         var cruiseScale = Math.Min(1, Math.Min(width / 160, height / 125));
-        draw.PushTransform(new TranslateTransform(width * tx * (1 - progress) + x * progress, height * flight.Y * (1 - progress) + (horizon - 20 * cruiseScale) * progress));
+        draw.PushTransform(new TranslateTransform(width * flight.X * (1 - progress) + x * progress, height * flight.Y * (1 - progress) + (horizon - 20 * cruiseScale) * progress));
         draw.PushTransform(new ScaleTransform(cruiseScale, cruiseScale));
         draw.PushTransform(new RotateTransform(flight.Angle * (1 - progress)));
-        if (y < 1)
+        if (landing < 1)
         {
             // The flame flickers in height around y = 12, its attachment point, and shrinks to
             // nothing as the landing completes.
